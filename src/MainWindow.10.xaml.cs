@@ -192,18 +192,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task<StorageFile?> PickStudyFileAsync(string[] extensions)
-    {
-        var picker = new FileOpenPicker();
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        foreach (var extension in extensions)
-        {
-            picker.FileTypeFilter.Add(extension);
-        }
-        return await picker.PickSingleFileAsync();
-    }
-
-    private async Task CompletenessDialog(StackPanel fields, string title, Func<Task> save)
+    private async Task PlannerDialogAsync(string title, StackPanel fields, Func<Task> save)
     {
         var problem = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxWidth = 425 };
         fields.Children.Add(problem);

@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window {
     var meta=NativeServices.Text(note,"excerpt");if(meta!=null&&meta.Length>0)panel.Children.Add(new TextBlock{Text=meta,FontSize=12,TextTrimming=TextTrimming.CharacterEllipsis,MaxLines=singleLine?1:3,TextWrapping=TextWrapping.Wrap});
     var button=new Button{Content=panel,HorizontalAlignment=HorizontalAlignment.Stretch,HorizontalContentAlignment=HorizontalAlignment.Stretch,Padding=new(10,7,10,7)};button.Click+=async(_,_)=>await EditNoteAsync(NativeServices.Text(note,"id"));return button;}
   async void NewNote_Click(object sender,RoutedEventArgs e)=>await EditNoteAsync(null);
-  async Task EditNoteAsync(string? existing){BusyText.Text="正在读取笔记";BusyOverlay.Visibility=Visibility.Visible;Task<JsonElement?>? detailTask=null;
+  async Task EditNoteViaNotesApiAsync(string? existing){BusyText.Text="正在读取笔记";BusyOverlay.Visibility=Visibility.Visible;Task<JsonElement?>? detailTask=null;
     // The detail is fetched while the dialog is built. A failed request, or a reply without
     // "note", ends as a faulted or null result rather than an exception here.
     if(existing!=null)detailTask=NativeServices.JsonAsync(NativeServices.Route(NativeServices.ClassNote,"/api/notes/"+existing),classNoteToken!).ContinueWith(task=>task.IsCompletedSuccessfully?task.Result.GetProperty("note"):(JsonElement?)null,TaskScheduler.Default);
@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window {
   /// <summary>
   /// Stops polling and speech, and increments studyEpoch, on every close.
   /// </summary>
-  void CloseLearningDetail(){studyChatPolling?.Cancel();studyChatPolling=null;studyEpoch++;studyBusy=false;LearningDetail.Visibility=Visibility.Collapsed;LearningControls.Children.Clear();LearningRows.Children.Clear();studySpeech?.Pause();}
+  void CloseLearningDetail(){studyChatPolling?.Cancel();studyChatPolling=null;studyEpoch++;studyBusy=false;LearningDetail.Visibility=Visibility.Collapsed;LearningControls.Children.Clear();LearningRows.Children.Clear();LearningView.Child=null;studySpeech?.Pause();}
   /// <summary>
   /// The previous tool page is always closed before a new one opens.
   /// </summary>

@@ -147,25 +147,11 @@ public sealed partial class MainWindow
     private (int Revision, int PlannerRevision) CurrentRevision() => (NativeServices.Number(NativeServices.Value(snapshot, "personal"), "revision"), NativeServices.Number(NativeServices.Value(snapshot, "planner"), "revision"));
     private async Task SavePlannerAsync(string token, string operation, Dictionary<string, object?> payload, (int Revision, int PlannerRevision) revision)
     {
-        if (plannerBusy || classNoteToken != token) throw new InvalidOperationException("请重新登录或等当前操作完成。");
-        plannerBusy = true;
-        try
-        {
-            // The revisions are captured before the dialog opened, so the server can reject the
-            // save if the schedule or planner changed in the meantime. Each call gets a fresh
-            // requestId.
-            payload["type"] = operation; payload["requestId"] = Guid.NewGuid().ToString("N"); payload["expectedScheduleRevision"] = revision.Revision; payload["expectedPlannerRevision"] = revision.PlannerRevision;
-            var result = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ClassNote, "/api/me/planner/actions"), token, payload);
-            // A close or a login change during the request discards the result instead of
-            // overwriting another account's snapshot.
-            if (closed || token != classNoteToken) return;
-            // The snapshot is replaced only after the response is shown to contain a schedule
-            // object.
-            if (NativeServices.Value(NativeServices.Value(result, "personal"), "schedule").ValueKind != JsonValueKind.Object) throw new InvalidOperationException("服务器未返回保存后的课表。");
-            snapshot = result;
-            cachedOwner = userId; SaveScheduleCache(); RenderSchedule();
-        }
-        finally { plannerBusy = false; }
+        // The revisions are captured before the dialog opened, so the server can reject the
+        // save if the schedule or planner changed in the meantime. Each call gets a fresh
+        // requestId.
+        payload["type"] = operation; payload["requestId"] = Guid.NewGuid().ToString("N"); payload["expectedScheduleRevision"] = revision.Revision; payload["expectedPlannerRevision"] = revision.PlannerRevision;
+        await Mutate("/api/me/planner/actions", "POST", payload, token);
     }
     private async void EditPeriods_Click(object sender, RoutedEventArgs e)
     {

@@ -327,8 +327,8 @@ public sealed partial class MainWindow : Window
         void Draw2()
         {
             readout.Text = $"x ∈ [{left:0.###}, {right:0.###}] · y ∈ [{low:0.###}, {high:0.###}]";
-            latex.Text = string.Join("; ", expressions.Select(item => item.LaTeX).Where(value => value.Length != 0));
-            mathMl.Text = string.Join("\n", expressions.Select(item => item.MathML).Where(value => value.Length != 0));
+            latex.Text = string.Join("; ", expressions.Select(item => item.Latex).Where(value => value.Length != 0));
+            mathMl.Text = string.Join("\n", expressions.Select(item => item.MathMl).Where(value => value.Length != 0));
         }
         void Plot()
         {

@@ -59,18 +59,22 @@ public sealed partial class MainWindow : Window
         FoliaLaunchStatus.Text = ok ? "Folia" : "Folia 页面加载失败。";
         FoliaRetry.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
     }
-    sealed record StudyMessage(string role, string content);
+    sealed record StudyMessage(string role, string content) { [System.Text.Json.Serialization.JsonIgnore] public string Content => content; }
     sealed record ExamAnswer(string[] selected, bool correct);
     sealed class LocalExamProgress
     {
         public Dictionary<string, ExamAnswer> Answers { get; init; } = new();
         public HashSet<string> Favorites { get; init; } = new();
+        public Dictionary<string, int> Attempts { get; init; } = new();
+        public HashSet<string> Wrong { get; init; } = new();
+        public HashSet<string> Favorite { get; init; } = new();
+        public Dictionary<string, int[]> Draft { get; init; } = new();
     }
     /// <summary>
     /// Empty fields are skipped, so a track with only a title shows no stray separators.
     /// </summary>
     sealed record SongRow(NativeTrack Track) { public override string ToString() => string.Join("  ·  ", new[] { Track.Title, Track.Artist, Track.Source }.Where(value => value.Length > 0)); }
-    sealed record FocusEntry(DateTimeOffset StartedAt, int Minutes, string Sound);
+    sealed record FocusEntry(DateTimeOffset StartedAt, int Minutes, string Sound) { [System.Text.Json.Serialization.JsonIgnore] public DateOnly Day => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(StartedAt, TimeZoneInfo.FindSystemTimeZoneById("China Standard Time")).DateTime); }
     sealed record WidgetPreferences(bool Visible, bool PassThrough, bool OnTop, double Opacity);
     static readonly string TimingSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClassNote", "Desktop", "school-timing.json");
     static readonly string FocusFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClassNote", "Desktop", "focus-history.json");

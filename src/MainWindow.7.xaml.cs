@@ -80,26 +80,8 @@ public sealed partial class MainWindow : Window
                 // 0x33, G 0x66, B 0xCC. Requires at least as many colours as expressions.
                 var color = uint.Parse(colors![n][1..], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
                 var brush = new SolidColorBrush(Windows.UI.Color.FromArgb(255, (byte)(color >> 16), (byte)(color >> 8), (byte)color));
-                var points = new PointCollection();
-                var previousY = double.NaN;
-                // Samples 721 points, 0 through 720 inclusive, so both ends of the x range are
-                // plotted.
-                for (var i = 0; i <= 720; i++)
-                {
-                    var y = Sy(expression.Evaluate(left + (right - left) * i / 720.0));
-                    // Ends the current polyline when a sample is not finite, lies beyond four plot
-                    // heights, or jumps more than 0.8 of the height from the previous sample. This
-                    // keeps a discontinuity from being drawn as a near-vertical line.
-                    if (!double.IsFinite(y) || Math.Abs(y) > height * 4 || Math.Abs(y - previousY) > height * .8) Flush();
-                    if (double.IsFinite(y) && Math.Abs(y) <= height * 4) points.Add(new Point(width * i / 720.0, y));
-                    previousY = y;
-                }
-                Flush();
-                void Flush()
-                {
-                    if (points.Count > 1) plot.Children.Add(new Microsoft.UI.Xaml.Shapes.Polyline { Points = points, Stroke = brush, StrokeThickness = 2.3 });
-                    points = new PointCollection();
-                }
+                foreach (var points in Trace(expression.Evaluate, left, right, Sy, width, height))
+                    plot.Children.Add(new Microsoft.UI.Xaml.Shapes.Polyline { Points = points, Stroke = brush, StrokeThickness = 2.3 });
             }
             double Sx(double x) => (x - left) / (right - left) * width;
             // Screen y grows downward, so larger values map nearer the top.
@@ -374,7 +356,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class StudyChatSession
+    private sealed partial class StudyChat
     {
         public int stamp;
         public MainWindow? owner;

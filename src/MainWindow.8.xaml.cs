@@ -2,7 +2,7 @@
  * Lets the user add local audio files to the playlist and provides a reusable confirm dialog built
  * from caller-supplied controls. AddFilesAsync opens a multi-select picker owned by this window
  * and skips paths already in songs. For each new file it reads the music tags for title and
- * artist, then appends a SongRow. FormDialogAsync stacks the given fields in a dialog and reports
+ * artist, then appends a SongRow. ConfirmFieldsAsync stacks the given fields in a dialog and reports
  * whether the primary button was chosen.
  */
 using System.IO;
@@ -42,7 +42,7 @@ public sealed partial class MainWindow
             {
                 // Paths are compared ignoring case, so picking the same file again, even with
                 // different letter case, adds it only once.
-                if(songs.Any(x=>string.Equals(x.Path,f.Path,StringComparison.OrdinalIgnoreCase)))continue;
+                if(songs.Any(x=>string.Equals(x.Track.Id,f.Path,StringComparison.OrdinalIgnoreCase)))continue;
                 // The title falls back to the file's display name, and the artist stays empty when
                 // the tags can't be read.
                 string title=f.DisplayName,artist="";
@@ -61,7 +61,7 @@ public sealed partial class MainWindow
         catch(Exception){MusicMessage.Text="无法读取所选文件。";}
     }
 
-    async Task<bool> FormDialogAsync(string title,string action,params UIElement[] fields)
+    async Task<bool> ConfirmFieldsAsync(string title,string action,params UIElement[] fields)
     {
         var panel=new StackPanel{Spacing=12,MinWidth=285};
         foreach(UIElement f in fields)panel.Children.Add(f);

@@ -57,10 +57,10 @@ public sealed partial class MainWindow : Window
             var preview = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ClassNote, "/api/me/planner/import-preview"), token, new { schedule = incoming, mode = "append" });
             // Re-checked after the network await for the same reason.
             if (closed || classNoteToken != token) return;
-            if (Number(preview, "scheduleRevision") != revision.scheduleRevision || Number(preview, "plannerRevision") != revision.plannerRevision) throw new InvalidOperationException("课表已在别处更新，请先同步后重试。");
+            if (Number(preview, "scheduleRevision") != revision.Revision || Number(preview, "plannerRevision") != revision.PlannerRevision) throw new InvalidOperationException("课表已在别处更新，请先同步后重试。");
             var details = new StackPanel { Spacing = 6 }; details.Children.Add(new TextBlock { Text = $"来源：{Text(preview, "source")} · {NativeServices.Items(incoming, "entries").Count()} 条课程", TextWrapping = TextWrapping.WrapWholeWords });
             foreach (var item in NativeServices.Items(preview, "items").Take(22)) details.Children.Add(new TextBlock { Text = $"{Text(item, "name")}  {Text(item, "text")}", TextWrapping = TextWrapping.WrapWholeWords });
-            await PlannerDialogAsync("预览合并课表", details, () => Mutate("/api/me/planner/import", "POST", new { plannerRevision = revision.plannerRevision, mode = "merge", schedule = incoming }, token));
+            await PlannerDialogAsync("预览合并课表", details, () => Mutate("/api/me/planner/import", "POST", new { plannerRevision = revision.PlannerRevision, mode = "merge", schedule = incoming }, token));
         }
         catch (Exception ex) when (!closed) { ScheduleClockStatus.Text = ex is InvalidOperationException ? ex.Message : "课表导入未完成，请检查文件格式。"; }
     }

@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window {
             LearningControls.Children.Add(search);
             var selectors = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             selectors.Children.Add(book); selectors.Children.Add(filter); LearningControls.Children.Add(selectors);
-            LearningControls.Children.Add(StudyActions(back, next, StudyButton("真题索引", OpenExamSources), StudyButton("打开本机 PDF 原卷", () => _ = OpenExamPdfAsync())));
+            LearningControls.Children.Add(StudyActions(back, next, StudyButton("真题索引", OpenExamSources), StudyButton("打开本机 PDF 原卷", () => _ = OpenStudyPdfAsync())));
             // Search and filter changes re-render without resetting whether the explanation is
             // shown.
             search.TextChanged += (_, _) => Render(); book.SelectionChanged += (_, _) => Render(); filter.SelectionChanged += (_, _) => Render();
@@ -172,13 +172,13 @@ public sealed partial class MainWindow : Window {
             // Reads matched[index] when Retry runs. The bank entry is replaced, matched by id,
             // only when answerStatus is "original" or "repaired". The whole bank is rewritten to
             // ExamPath either way, and any failure shows the locked message.
-            async void Retry() { try { var repair = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ServiceUri(SourcePreference.Server), $"/api/materials/exam/questions/{Uri.EscapeDataString(NativeServices.Text(matched[index], "id"))}/answers/retry"), null, HttpMethod.Post); var updated = repair.Clone(); if (NativeServices.Text(updated, "answerStatus") == "original" || NativeServices.Text(updated, "answerStatus") == "repaired") for (int i = 0; i < questions.Count(); i++) if (NativeServices.Text(questions.ElementAt(i), "id") == NativeServices.Text(updated, "id")) { questions = questions.Select((q, index) => index == i ? updated : q).ToArray(); break; } File.WriteAllText(NativeServices.ExamPath, JsonSerializer.Serialize(questions)); retrying = null; Render(); } catch { retrying = "当前题解已锁定，暂时无法重新生成。"; Render(); } }
+            async void Retry() { try { var repair = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ServiceUri(SourcePreference.Server), $"/api/materials/exam/questions/{Uri.EscapeDataString(NativeServices.Text(matched[index], "id"))}/answers/retry"), null, HttpMethod.Post); var updated = repair.Clone(); if (NativeServices.Text(updated, "answerStatus") == "original" || NativeServices.Text(updated, "answerStatus") == "repaired") for (int i = 0; i < questions.Count(); i++) if (NativeServices.Text(questions.ElementAt(i), "id") == NativeServices.Text(updated, "id")) { questions = questions.Select((q, index) => index == i ? updated : q).ToArray(); break; } File.WriteAllText(NativeServices.ExamPath, JsonSerializer.Serialize(new { questions })); retrying = null; Render(); } catch { retrying = "当前题解已锁定，暂时无法重新生成。"; Render(); } }
         } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { LearningStatus.Text = "无法加载本机题库或进度文件。"; }
     }
 
     void OpenExamSources() {
         BeginLearning("统考真题索引");
-        LearningControls.Children.Add(StudyActions(StudyButton("返回题库", OpenExamBank), StudyButton("打开本机 PDF 原卷", () => _ = OpenExamPdfAsync())));
+        LearningControls.Children.Add(StudyActions(StudyButton("返回题库", OpenExamBank), StudyButton("打开本机 PDF 原卷", () => _ = OpenStudyPdfAsync())));
         // Only the first source of each entry is used, and only an absolute https URL gets an open
         // button.
         try { var root = ReadStudyFile("sources.json"); foreach (var item in root.EnumerateArray()) { var source = NativeServices.Items(item, "sources").FirstOrDefault(); Button? open = null; if (Uri.TryCreate(NativeServices.Text(source, "url"), UriKind.Absolute, out var url) && url.Scheme == "https") open = StudyButton("打开来源", () => Launcher.LaunchUriAsync(url)); StudyCard($"{NativeServices.Number(item, "year")} · {NativeServices.Text(item, "subject")}", NativeServices.Text(item, "status"), open); } }

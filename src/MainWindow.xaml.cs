@@ -325,7 +325,7 @@ public sealed partial class MainWindow : Window
             {
                 // The request starts before the two rows below are added. Those rows are
                 // placeholders until MessageState redraws from server state.
-                task= NativeServices.JsonAsync(
+                task=done= NativeServices.JsonAsync(
                     NativeServices.Route(NativeServices.ClassNote,"/api/me/ai/chat/stream",System.Array.Empty<(string,string)>()),
                     classNoteToken,new {content=question,sessionId=studyChatSessionId},cancellationToken:lifetime.Token,nonInteractiveAi:false);
                 LearningRows.Children.Add(new StackPanel
@@ -852,6 +852,7 @@ public sealed partial class MainWindow : Window
         var (status, courses) = ScheduleForDay(selectedDay);
         ScheduleStatus.Text = status;
         ScheduleClockStatus.Text = ActiveSchool(selectedDay) != null ? "齐齐哈尔工程学院 · 工作日分教学区，周末另表" : "按同步的节次设置显示作息";
+        SchoolTiming.SelectedIndex = TimingOwner is { } owner ? timeOptions.GetValueOrDefault(owner) switch { "saved" => 1, "melvobex" => 2, _ => 0 } : 0;
         foreach (var row in courses)
         {
             var card = new StackPanel { Spacing = 5 };

@@ -43,7 +43,7 @@ public sealed partial class MainWindow
             d.PrimaryButtonClick+=async(_,da)=>{ if(token!=classNoteToken)return;
                 // Cancel is set before the await so that a failed save leaves the dialog open with
                 // its error in the status line, and only a successful save clears it.
-                da.Cancel=true;
+                da.Cancel=true;var deferral=da.GetDeferral();
                 try{
                     // For a new note this sends base_revision 0 with recommended, is_public,
                     // topics and shares as null. For an edit, all of these are copied from the
@@ -56,6 +56,7 @@ public sealed partial class MainWindow
                         ,shares=old.ValueKind==JsonValueKind.Object?JsonFingerprint.Strings(NativeServices.Value(old,"shares")):null});
                     saved=true;da.Cancel=false;
                 }catch(Exception ex) when(!closed){status.Text=ex is InvalidOperationException?ex.Message:"未能保存笔记，请重试。";}
+                finally{deferral.Complete();}
             };
             await d.ShowAsync();
         }
