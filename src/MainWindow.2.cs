@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window {
   /// <summary>
   /// Stops polling and speech, and increments studyEpoch, on every close.
   /// </summary>
-  void CloseLearningDetail(){studyChatPolling?.Cancel();studyChatPolling=null;studyEpoch++;studyBusy=false;LearningDetail.Visibility=Visibility.Collapsed;LearningControls.Children.Clear();LearningRows.Children.Clear();LearningView.Child=null;studySpeech?.Pause();}
+  void CloseLearningDetail(){studyChatPolling?.Cancel();studyChatPolling=null;studyEpoch++;ExitBusy();LearningDetail.Visibility=Visibility.Collapsed;LearningControls.Children.Clear();LearningRows.Children.Clear();LearningView.Child=null;studySpeech?.Pause();}
   /// <summary>
   /// The previous tool page is always closed before a new one opens.
   /// </summary>

@@ -11,6 +11,9 @@ public sealed partial class MainWindow
 {
     bool explanationRevealed;
 
+    /// <summary>The exam bank's "加入主动回忆" callback.</summary>
+    Action<JsonElement> it => OnRecallAdded;
+
     /// <summary>A data file shipped in study/ next to the exe; the element outlives its document.</summary>
     static JsonElement ReadStudyFile(string name)
     {

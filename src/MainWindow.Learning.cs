@@ -29,9 +29,9 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Paths are relative to /api/, e.g. "me/chats".</summary>
-    static Task<JsonElement> GetStudyAsync(string token, string path) => JsonAsync(Route(ClassNote, "/api/" + path), token);
+    static Task<JsonElement> GetStudyAsync(string token, string path) => JsonAsync(Route(NativeServices.ClassNote, "/api/" + path), token);
 
-    static Task<JsonElement> PostStudyAsync(string token, string path, object body) => JsonAsync(Route(ClassNote, "/api/" + path), token, body);
+    static Task<JsonElement> PostStudyAsync(string token, string path, object body) => JsonAsync(Route(NativeServices.ClassNote, "/api/" + path), token, body);
 
     /// <summary>
     /// Runs one request of a learning page: signed in, one at a time, and its answer is handed on only while the same page

@@ -269,7 +269,7 @@ static class StudyRoutes
     }
 
     static JsonObject? Passage(string id, JsonObject body) =>
-        papers.TryGetValue(id, out var paper) && paper["script"]!.AsArray().ElementAtOrDefault(Int(body, "passageIndex")) is JsonObject passage && Int(body, "passageIndex") >= 0 ? passage : null;
+        papers.TryGetValue(id, out var paper) && paper["script"]!.AsArray().ElementAtOrDefault(Int(body, "passageIndex")) is JsonObject passage ? passage : null;
 
     static JsonObject AddReview(string front, string back, string source = "", string question = "")
     {
