@@ -166,12 +166,7 @@ public sealed partial class MainWindow : Window
                 };
                 // Popups are suppressed rather than opened in a separate window.
                 core.NewWindowRequested += (_, popup) => popup.Handled = true;
-                core.NavigationCompleted += (_, navigation) =>
-                {
-                    var loaded = navigation.IsSuccess && navigation.HttpStatusCode < 400;
-                    FoliaLaunchStatus.Text = loaded ? "Folia" : "Folia 页面加载失败。";
-                    FoliaRetry.Visibility = loaded ? Visibility.Collapsed : Visibility.Visible;
-                };
+                core.NavigationCompleted += OnFoliaNavigationCompleted;
                 core.NavigateWithWebResourceRequest(environment.CreateWebResourceRequest(new Uri(local, "/__classnote/start").ToString(), "GET", null, "X-ClassNote-Folia-Bootstrap: " + access));
             }
             catch (Exception)

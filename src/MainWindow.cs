@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window {
             LearningControls.Children.Add(search);
             var selectors = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             selectors.Children.Add(book); selectors.Children.Add(filter); LearningControls.Children.Add(selectors);
-            LearningControls.Children.Add(StudyActions(back, next, StudyButton("真题索引", OpenExamSources), StudyButton("打开本机 PDF 原卷", () => _ = OpenStudyPdfAsync())));
+            LearningControls.Children.Add(StudyActions(back, next, StudyButton("真题索引", OpenExamSources), StudyButton("打开本机 PDF 原卷", () => _ = OpenStudyPdfAsync()), StudyButton("导入试卷PDF", OpenExamPdf)));
             // Search and filter changes re-render without resetting whether the explanation is
             // shown.
             search.TextChanged += (_, _) => Render(); book.SelectionChanged += (_, _) => Render(); filter.SelectionChanged += (_, _) => Render();

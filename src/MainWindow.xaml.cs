@@ -196,6 +196,9 @@ public sealed partial class MainWindow : Window
                 StudyTurn(true);
                 _ = PollStudyChatAsync(active: true);
             }
+            // A reply that ended while no request of this page was pending gives the turn back.
+            else if (!active && done is not { IsCompleted: false })
+                StudyTurn(false);
             LearningRows.Children.Add(new StackPanel
             {
                 Spacing = 6,
