@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
             // TextBox separates lines with '\r', so both separators are split on. Blank lines are
             // dropped and only the first six functions are kept.
             var terms = input.Text.Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-            expressions = terms.Take(6).Select(MathExpression.Parse).ToArray();
+            try { expressions = terms.Take(6).Select(MathExpression.Parse).ToArray(); } catch (FormatException error) { LearningStatus.Text = error.Message; return; }
             // Draw2 runs after Draw and replaces any pointer readout with the current range.
             Draw(); Draw2();
         }

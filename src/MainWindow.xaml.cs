@@ -140,6 +140,7 @@ public sealed partial class MainWindow : Window
 
         var initialized = false;
         var running = false;
+        var polling = false;
         var messages = new List<StudyMessage>();
         var input = new TextBox
         {
@@ -189,12 +190,13 @@ public sealed partial class MainWindow : Window
                 _ => ""
             };
             var active = NativeServices.Text(state, "status") == "streaming";
-            // Polling starts only when the server reports streaming and no unfinished done task is
-            // pending, so two loops don't overlap.
-            if (active && !(done is not null && !done.IsCompleted))
+            // Polling starts only when the server reports streaming, no unfinished done task is
+            // pending and no poll started here still runs, so two loops don't overlap.
+            if (active && !(done is not null && !done.IsCompleted) && !polling)
             {
                 StudyTurn(true);
-                _ = PollStudyChatAsync(active: true);
+                polling = true;
+                _ = PollStudyChatAsync(active: true).ContinueWith(_ => polling = false, TaskScheduler.FromCurrentSynchronizationContext());
             }
             // A reply that ended while no request of this page was pending gives the turn back.
             else if (!active && done is not { IsCompleted: false })
@@ -658,6 +660,7 @@ public sealed partial class MainWindow : Window
             var result=StudyLabel("");
             result.Visibility=Visibility.Collapsed;
             var judge=new Button{Content="提交判断"};
+            var complete=new Button{Content="记住并继续",IsEnabled=false};
             judge.Click+=async(_,_)=>{
                 if(string.IsNullOrWhiteSpace(answer.Text))return;
                 judge.IsEnabled=false;
@@ -684,11 +687,10 @@ public sealed partial class MainWindow : Window
                     result.Text = "判断失败，请稍后重试。";
                     result.Visibility = Visibility.Visible;
                 }
-                finally{judge.IsEnabled=true;}
+                finally{judge.IsEnabled=true;complete.IsEnabled=result.Visibility==Visibility.Visible && answer.Text.Trim().Length>0;}
             };
             // Continuing stays disabled until a judgement result is visible and the answer is not
             // blank. This is rechecked on every text change.
-            var complete=new Button{Content="记住并继续",IsEnabled=false};
             var stamp = studyEpoch;
             answer.TextChanged+=(_,_)=>
             {
@@ -971,6 +973,8 @@ public sealed partial class MainWindow : Window
             RenderSchedule();
             ResetTasks();
             ResetNotes();
+            HomeSearchResults.Children.Clear();
+            HomeSearchStatus.Text = "";
             try
             {
                 await NativeServices.JsonAsync(

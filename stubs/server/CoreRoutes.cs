@@ -98,9 +98,10 @@ static class CoreRoutes
         {
             var rows = notes.Values.Where(note => string.IsNullOrWhiteSpace(query) || new[] { "title", "content", "courseName" }.Any(name => Str(note, name).Contains(query.Trim(), StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(note => Int(note, "updatedAt"))
-                .Select(note => new { id = Str(note, "id"), title = Str(note, "title"), excerpt = string.Concat(Str(note, "content").Take(80)), courseName = Str(note, "courseName"), type = Str(note, "type"), revision = Int(note, "revision"), updatedAt = Int(note, "updatedAt") })
+                .Select(note => new { id = Str(note, "id"), title = Str(note, "title"), excerpt = string.Concat(Str(note, "content").Take(80)), text = Str(note, "content"), tags = string.Join(" ", (note["topics"] as JsonArray ?? []).Select(topic => topic?.ToString())), courseName = Str(note, "courseName"), type = Str(note, "type"), revision = Int(note, "revision"), updatedAt = Int(note, "updatedAt") })
                 .ToArray();
-            return Results.Json(new { notes = rows, courses = rows.Where(row => row.courseName.Length > 0).ToArray() });
+            // The course materials a query finds are its notes and papers.
+            return Results.Json(new { notes = rows, courses = rows });
         }));
         app.MapGet("/api/me/website/notes/{id}", (HttpContext context, string id) => Guard(context, () =>
             notes.TryGetValue(id, out var note) ? Results.Json(new { note = note.DeepClone() }) : Store.Error(404, "笔记不存在或已删除。")));

@@ -3,12 +3,12 @@
 //                             Token auth as the seeded --user / --password: u, t = md5(password + s), s; failures answer
 //                             Subsonic's {"subsonic-response":{"status":"failed","error":{code,message}}}.
 //   /netease/...              a NetEase Cloud Music API subset: login/qr/key, login/qr/create, login/qr/check, cloudsearch,
-//                             search, song/url (needs the cookie of a confirmed login), lyric. A login advances as a phone
+//                             song/url (needs the cookie of a confirmed login), lyric. A login advances as a phone
 //                             would: first check 801 (waiting), second 802 (scanned), then 803 (confirmed, with a MUSIC_U
 //                             cookie); a key unknown, used or older than two minutes answers 800. The QR image is a valid PNG
 //                             but NOT a scannable QR code: it draws the bits of SHA-256(key) as a 16 x 16 pattern.
 //   /folia/state, /folia/settings  the Folia sync service behind "Authorization: Bearer <SYNC_TOKEN>" (environment
-//                             variable SYNC_TOKEN, default "folia-sync-token"); PUT /folia/settings replaces the settings.
+//                             variable SYNC_TOKEN, default "folia-sync-token").
 // Songs are the audio files under the --music folder: "Artist - Title.mp3" gives artist and title (else the file name is
 // the title), a same-named .lrc file the lyrics. Subsonic ids are relative paths, NetEase ids 1-based positions.
 using System.Buffers.Binary;
@@ -29,7 +29,7 @@ static class MusicRoutes
     static readonly ConcurrentDictionary<string, Login> Logins = new();
     static readonly ConcurrentDictionary<string, bool> Cookies = new();
     static readonly List<string> FoliaThemes = ["default"];
-    static JsonObject foliaSettings = new() { ["lyricsFontScale"] = 1.5 };
+    static readonly JsonObject foliaSettings = new() { ["lyricsFontScale"] = 1.5 };
 
     public static void MapMusic(this WebApplication app)
     {
@@ -96,8 +96,7 @@ static class MusicRoutes
             Cookies[music] = true;
             return Results.Json(new { code = 803, message = "授权登陆成功", cookie = $"MUSIC_U={music}; Path=/;" });
         });
-        foreach (var route in new[] { "cloudsearch", "search" })
-            app.MapGet("/netease/" + route, (string? keywords, int? limit, int? offset) =>
+        app.MapGet("/netease/cloudsearch", (string? keywords, int? limit, int? offset) =>
             {
                 var songs = Songs();
                 var found = songs.Select((song, index) => (Song: song, Id: index + 1)).Where(entry => Matches(entry.Song, keywords ?? ""))
@@ -105,8 +104,7 @@ static class MusicRoutes
                     {
                         ["id"] = entry.Id,
                         ["name"] = entry.Song.Title,
-                        // cloudsearch names the artists "ar", search "artists".
-                        [route == "search" ? "artists" : "ar"] = new JsonArray(entry.Song.Artist.Length == 0 ? [] : [new JsonObject { ["name"] = entry.Song.Artist }]),
+                        ["ar"] = new JsonArray(entry.Song.Artist.Length == 0 ? [] : [new JsonObject { ["name"] = entry.Song.Artist }]),
                     });
                 var list = new JsonArray(found.ToArray());
                 return Results.Json(new JsonObject { ["code"] = 200, ["result"] = new JsonObject { ["songs"] = list, ["songCount"] = list.Count } });
@@ -133,7 +131,6 @@ static class MusicRoutes
             context.HttpContext.Request.Headers.Authorization.ToString() == "Bearer " + syncToken ? await next(context) : Store.Error(401, "同步令牌无效。", "unauthorized"));
         folia.MapGet("/state", () => { lock (Store.Gate) return Results.Json(new { schemaVersion = 1, themeCount = FoliaThemes.Count }); });
         folia.MapGet("/settings", () => { lock (Store.Gate) return Results.Json(new JsonObject { ["data"] = foliaSettings.DeepClone() }); });
-        folia.MapPut("/settings", (JsonObject data) => { lock (Store.Gate) foliaSettings = data; return Results.Json(new JsonObject { ["data"] = data.DeepClone() }); });
     }
 
     static List<Song> Songs()

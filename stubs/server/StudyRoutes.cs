@@ -35,16 +35,22 @@ static class StudyRoutes
                 chat["latestMessage"] = new JsonObject { ["id"] = Store.NewId() };
                 Messages.Add(new JsonObject { ["id"] = Store.NewId(), ["role"] = "user", ["content"] = question });
                 // The reply goes on when the desktop leaves the page; a stop ends it.
-                run = Stream(Reply(question), () => Str(chat, "status") == "streaming", part => chat["latestContent"] = Str(chat, "latestContent") + part);
+                // It completes even when the desktop's request has gone.
+                run = Stream(Reply(question), () => Str(chat, "status") == "streaming", part => chat["latestContent"] = Str(chat, "latestContent") + part)
+                    .ContinueWith(done =>
+                    {
+                        lock (Store.Gate)
+                        {
+                            if (!done.Result) return false;
+                            chat["status"] = "completed";
+                            Messages.Add(new JsonObject { ["id"] = Str(chat["latestMessage"] as JsonObject, "id"), ["role"] = "assistant", ["content"] = Str(chat, "latestContent") });
+                            return true;
+                        }
+                    });
             }
             try { if (!await run.WaitAsync(context.RequestAborted)) return Store.Error(409, "已停止生成。"); }
             catch (OperationCanceledException) { return Results.Empty; }
-            lock (Store.Gate)
-            {
-                chat["status"] = "completed";
-                Messages.Add(new JsonObject { ["id"] = Str(chat["latestMessage"] as JsonObject, "id"), ["role"] = "assistant", ["content"] = Str(chat, "latestContent") });
-                return Results.Json(chat.DeepClone());
-            }
+            lock (Store.Gate) return Results.Json(chat.DeepClone());
         });
         app.MapPost("/api/me/ai/chat/stop", (HttpContext context) => Guard(context, () =>
         {
