@@ -338,6 +338,7 @@ public sealed partial class MainWindow : Window
             // dropped and only the first six functions are kept.
             var terms = input.Text.Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
             try { expressions = terms.Take(6).Select(MathExpression.Parse).ToArray(); } catch (FormatException error) { LearningStatus.Text = error.Message; return; }
+            LearningStatus.Text = "";
             // Draw2 runs after Draw and replaces any pointer readout with the current range.
             Draw(); Draw2();
         }

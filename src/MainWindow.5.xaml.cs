@@ -67,7 +67,6 @@ public sealed partial class MainWindow : Window
         public HashSet<string> Favorites { get; init; } = new();
         public Dictionary<string, int> Attempts { get; init; } = new();
         public HashSet<string> Wrong { get; init; } = new();
-        public HashSet<string> Favorite { get; init; } = new();
         public Dictionary<string, int[]> Draft { get; init; } = new();
     }
     /// <summary>

@@ -28,11 +28,8 @@ public sealed partial class MainWindow
     static string ExamScoped(JsonElement q) => Text(q, "book") + ":" + Text(q, "id");
 
     /// <summary>The search box (章节、关键词或统考年份) looks in the stem, category, source and book; blank matches all.</summary>
-    static bool ExamSearchMatches(JsonElement q, string text)
-    {
-        var term = text.Trim();
-        return term.Length == 0 || new[] { "stem", "category", "source", "book" }.Any(name => Text(q, name).Contains(term, StringComparison.CurrentCultureIgnoreCase));
-    }
+    static bool ExamSearchMatches(JsonElement q, string text) =>
+        Hits(text.Trim(), Text(q, "stem"), Text(q, "category"), Text(q, "source"), Text(q, "book"));
 
     /// <summary>The answer retry goes to the program's own ClassNote server.</summary>
     static class SourcePreference
@@ -89,53 +86,33 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task UploadExamPdfAsync()
     {
-        if (classNoteToken is not { } token)
-        {
-            ShowLearningStatus("请先连接课记账号。");
-            return;
-        }
         var stamp = studyEpoch;
-        var busy = false;
-        try
+        var file = await PickStudyFileAsync(".pdf");
+        if (file == null || stamp != studyEpoch) return;
+        await StudyRequestAsync(async token => await PostStudyAsync(token, "me/exam-imports", new
         {
-            var file = await PickStudyFileAsync(".pdf");
-            if (stamp != studyEpoch || file == null) return;
-            EnterBusy(); busy = true;
-            var documentToken = await PostDocumentAsync(
+            documentToken = await PostDocumentAsync(
                 Route(NativeServices.ClassNote, "/api/documents", ("filename", file.Name), ("title", Path.GetFileNameWithoutExtension(file.Name))),
-                token, "application/pdf", () => file.OpenStreamForReadAsync(), CancellationToken.None);
-            if (stamp != studyEpoch) return;
-            var import = await PostStudyAsync(token, "me/exam-imports", new { documentToken });
-            if (stamp != studyEpoch) return;
-            ExitBusy(); busy = false;
-            ShowExamImport(import);
-            var ask = new ContentDialog
-            {
-                XamlRoot = Root.XamlRoot,
-                Title = "生成补充思路",
-                Content = $"已导入 {Items(import, "questions").Count()} 题。要为这些题生成补充思路吗？",
-                PrimaryButtonText = "生成",
-                CloseButtonText = "暂不",
-                DefaultButton = ContentDialogButton.Primary
-            };
-            if (await ask.ShowAsync() != ContentDialogResult.Primary || stamp != studyEpoch) return;
-            EnterBusy(); busy = true;
-            import = await PostStudyAsync(token, $"me/exam-imports/{Uri.EscapeDataString(Text(import, "id"))}/explanations", new { });
-            if (stamp != studyEpoch) return;
-            ShowExamImport(import);
-        }
-        catch (InvalidOperationException error)
+                token, "application/pdf", () => file.OpenStreamForReadAsync(), CancellationToken.None)
+        }), import => _ = AskExamExplanationsAsync(import));
+    }
+
+    /// <summary>Shows the imported questions, then asks before the supplementary explanations are generated.</summary>
+    private async Task AskExamExplanationsAsync(JsonElement import)
+    {
+        ShowExamImport(import);
+        var stamp = studyEpoch;
+        var ask = new ContentDialog
         {
-            if (stamp == studyEpoch) ShowLearningStatus(error.Message);
-        }
-        catch (Exception)
-        {
-            if (stamp == studyEpoch) ShowLearningStatus("试卷导入失败，请稍后重试。");
-        }
-        finally
-        {
-            if (busy && stamp == studyEpoch) ExitBusy();
-        }
+            XamlRoot = Root.XamlRoot,
+            Title = "生成补充思路",
+            Content = $"已导入 {Items(import, "questions").Count()} 题。要为这些题生成补充思路吗？",
+            PrimaryButtonText = "生成",
+            CloseButtonText = "暂不",
+            DefaultButton = ContentDialogButton.Primary
+        };
+        if (await ask.ShowAsync() == ContentDialogResult.Primary && stamp == studyEpoch)
+            await StudyRequestAsync(token => PostStudyAsync(token, $"me/exam-imports/{Uri.EscapeDataString(Text(import, "id"))}/explanations", new { }), ShowExamImport);
     }
 
     /// <summary>The imported questions below the page's note and its pick button.</summary>

@@ -25,7 +25,7 @@ public sealed partial class MainWindow
         focusMinutes = (int)Math.Clamp(Math.Round(Minutes.Value), 1, 180);
         focusStartedAt = DateTimeOffset.Now;
         deadline = focusStartedAt.AddMinutes(focusMinutes);
-        focusSound = Sound.SelectedItem is ComboBoxItem { Content: string item } ? item : Sound.SelectedItem as string ?? "静音";
+        focusSound = Sound.SelectedItem is ComboBoxItem { Content: string item } ? item : "静音";
         FocusMessage.Text = ExitHint;
         Countdown.Text = FormatTime(focusMinutes * 60);
         Navigation.IsEnabled = false; Navigation.Visibility = Visibility.Collapsed; FocusScreen.Visibility = Visibility.Visible;

@@ -119,7 +119,7 @@ public sealed partial class MainWindow : Window {
                 var selectedBook = book.SelectedItem as string;
                 // Filter indexes: 1 shows unanswered, 2 shows the wrong list, 3 shows favourites,
                 // and anything else shows all.
-                matched = questions.Where(q => selectedBook == "全部科目" || NativeServices.Text(q, "book") == selectedBook).Where(q => filter.SelectedIndex switch { 1 => !progress.Attempts.ContainsKey(ExamScoped(q)), 2 => progress.Wrong.Contains(ExamScoped(q)), 3 => progress.Favorite.Contains(ExamScoped(q)), _ => true }).Where(q => ExamSearchMatches(q, search.Text)).ToArray();
+                matched = questions.Where(q => selectedBook == "全部科目" || NativeServices.Text(q, "book") == selectedBook).Where(q => filter.SelectedIndex switch { 1 => !progress.Attempts.ContainsKey(ExamScoped(q)), 2 => progress.Wrong.Contains(ExamScoped(q)), 3 => progress.Favorites.Contains(ExamScoped(q)), _ => true }).Where(q => ExamSearchMatches(q, search.Text)).ToArray();
                 if (matched.Length == 0) { LearningView.Child = new TextBlock { Text = "没有匹配题目。", Opacity = .6 }; LearningStatus.Text = "考研题库 · 没有匹配题目"; back.IsEnabled = next.IsEnabled = false; return; }
                 // The clamp keeps index valid after a search or filter change shrinks matched.
                 index = Math.Clamp(index, 0, matched.Length - 1); back.IsEnabled = index > 0; next.IsEnabled = index + 1 < matched.Length;
@@ -166,7 +166,7 @@ public sealed partial class MainWindow : Window {
                 // Remove returns false when the question is absent, which turns the favourite
                 // button into a toggle. Reset clears the attempt, draft and wrong mark but keeps
                 // the favourite.
-                var favorite = new Button { Content = progress.Favorite.Contains(scopedId) ? "★ 已收藏" : "☆ 收藏" }; favorite.Click += (_, _) => { if (!progress.Favorite.Remove(scopedId)) progress.Favorite.Add(scopedId); Save(); Render(); }; var reset = new Button { Content = "重置本题" }; reset.Click += (_, _) => { progress.Attempts.Remove(scopedId); progress.Draft.Remove(scopedId); progress.Wrong.Remove(scopedId); Save(); Render(); }; page.Children.Add(StudyActions(favorite, reset));
+                var favorite = new Button { Content = progress.Favorites.Contains(scopedId) ? "★ 已收藏" : "☆ 收藏" }; favorite.Click += (_, _) => { if (!progress.Favorites.Remove(scopedId)) progress.Favorites.Add(scopedId); Save(); Render(); }; var reset = new Button { Content = "重置本题" }; reset.Click += (_, _) => { progress.Attempts.Remove(scopedId); progress.Draft.Remove(scopedId); progress.Wrong.Remove(scopedId); Save(); Render(); }; page.Children.Add(StudyActions(favorite, reset));
                 LearningView.Child = new ScrollViewer { Content = page }; LearningStatus.Text = $"考研题库 · {NativeServices.Text(question, "book")} · {NativeServices.Text(question, "category")} · {index + 1}/{matched.Length} · 已作答 {progress.Attempts.Count} 题";
             }
             // Reads matched[index] when Retry runs. The bank entry is replaced, matched by id,

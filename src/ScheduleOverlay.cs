@@ -92,7 +92,7 @@ internal sealed class ScheduleWidget
         style = passThrough ? style | WsExTransparent : style & ~(nint)WsExTransparent;
         Marshal.SetLastPInvokeError(0);
         bool styled = SetWindowLongPtrW(hwnd, GwlExStyle, style) != 0 || Marshal.GetLastPInvokeError() == 0;
-        return SetLayeredWindowAttributes(hwnd, 0, (byte)Math.Round(Math.Clamp(opacity, 35, 100) * 2.55), LwaAlpha) && styled;
+        return SetLayeredWindowAttributes(hwnd, 0, (byte)Math.Round(opacity * 2.55), LwaAlpha) && styled;
     }
 
     public void ShowWithoutFocus() => ShowWindow(hwnd, SwShowNoActivate);

@@ -3,16 +3,8 @@ namespace ClassNote.Tests;
 // The math lab's parser: the LaTeX and MathML it shows and copies, and the values it plots.
 public class ExamTests
 {
-    [Fact]
-    public void ImplicitProductRendersAsCdotAndGroupsBeforeSum()
-    {
-        var expression = MathExpression.Parse("2x + 1");
-        Assert.Equal(@"2\cdot x+1", expression.Latex);
-        Assert.Equal("<mrow><mrow><mn>2</mn><mo>·</mo><mi>x</mi></mrow><mo>+</mo><mn>1</mn></mrow>", expression.MathMl);
-        Assert.Equal(7, expression.Evaluate(3));
-    }
-
     [Theory]
+    [InlineData("2x + 1", @"2\cdot x+1", "<mrow><mrow><mn>2</mn><mo>·</mo><mi>x</mi></mrow><mo>+</mo><mn>1</mn></mrow>", 7)]
     [InlineData("-x^2", @"-{x}^{2}", "<mrow><mo>−</mo><msup><mi>x</mi><mn>2</mn></msup></mrow>", -9)]
     [InlineData("2^-1", @"{2}^{-1}", "<msup><mn>2</mn><mrow><mo>−</mo><mn>1</mn></mrow></msup>", .5)]
     [InlineData("2^3^2", @"{2}^{{3}^{2}}", "<msup><mn>2</mn><msup><mn>3</mn><mn>2</mn></msup></msup>", 512)]

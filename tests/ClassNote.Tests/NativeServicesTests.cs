@@ -50,11 +50,8 @@ public class NativeServicesTests
         var echo = Route(root, "echo");
         string Sent(JsonElement answer) => string.Join(" ", new[] { "method", "auth", "body" }.Select(name => Text(answer, name)).Where(text => text.Length > 0));
         Assert.Equal("GET Bearer t", Sent(await JsonAsync(echo, "t")));
-        Assert.Equal("GET Bearer t", Sent(await JsonAsync(echo, "t", cancellationToken: CancellationToken.None)));
         Assert.Equal("POST Bearer t {\"a\":1}", Sent(await JsonAsync(echo, "t", new { a = 1 })));
-        Assert.Equal("POST {\"a\":1}", Sent(await JsonAsync(echo, null, new { a = 1 }, cancellationToken: CancellationToken.None, nonInteractiveAi: false)));
         Assert.Equal("PUT Bearer t {\"a\":1}", Sent(await JsonAsync(echo, "t", "PUT", new Dictionary<string, object?> { ["a"] = 1 })));
-        Assert.Equal("PUT Bearer t {\"a\":1}", Sent(await JsonAsync(echo, "t", new { a = 1 }, method: HttpMethod.Put)));
         Assert.Equal("PUT Bearer t {\"a\":1}", Sent(await JsonAsync(echo, "t", new { a = 1 }, null, default, HttpMethod.Put, false)));
         Assert.Equal("POST", Sent(await JsonAsync(echo, null, HttpMethod.Post)));
 

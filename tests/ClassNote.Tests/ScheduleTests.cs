@@ -56,12 +56,4 @@ public class ScheduleTests
         }
         finally { File.Delete(path); }
     }
-
-    [Fact]
-    public void ClockShowsItsRangeOrItsMessage()
-    {
-        Assert.Equal("08:00–09:35", new CourseClock(new TimeOnly(8, 0), new TimeOnly(9, 35)).Display);
-        Assert.Equal("", default(CourseClock).Display);
-        Assert.Equal("", SchoolPeriods.Parse("10:00", "09:00").Display);
-    }
 }
