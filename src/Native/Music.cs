@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using static ClassNote.Native.NativeServices;
 
 namespace ClassNote.Native;
 
@@ -33,8 +34,7 @@ public sealed class NavidromeService(Uri server, string user, string password) :
     public async Task<IReadOnlyList<NativeTrack>> SearchAsync(string query)
     {
         var body = await CallAsync("search3", ("query", query), ("songCount", "50"), ("artistCount", "0"), ("albumCount", "0"));
-        return body.TryGetProperty("searchResult3", out var result) && result.TryGetProperty("song", out var songs)
-            ? songs.EnumerateArray().Select(song => new NativeTrack(Field(song, "title"), Field(song, "artist"), Name, Field(song, "id"))).ToList() : [];
+        return Items(Value(body, "searchResult3"), "song").Select(song => new NativeTrack(Text(song, "title"), Text(song, "artist"), Name, Text(song, "id"))).ToList();
     }
 
     public Task<Uri> StreamAsync(string id) => Task.FromResult(Url("stream", ("id", id)));
@@ -42,15 +42,14 @@ public sealed class NavidromeService(Uri server, string user, string password) :
     public async Task<string> LyricsAsync(NativeTrack track)
     {
         var body = await CallAsync("getLyrics", ("artist", track.Artist), ("title", track.Title));
-        return body.TryGetProperty("lyrics", out var lyrics) ? Field(lyrics, "value") : "";
+        return Text(Value(body, "lyrics"), "value");
     }
 
     Uri Url(string method, params (string Name, string Value)[] query)
     {
         var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
         var token = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(password + salt))).ToLowerInvariant();
-        var all = new[] { ("u", user), ("t", token), ("s", salt), ("v", "1.16.1"), ("c", "ClassNote"), ("f", "json") }.Concat(query);
-        return new(server.AbsoluteUri.TrimEnd('/') + "/rest/" + method + "?" + string.Join("&", all.Select(pair => pair.Item1 + "=" + Uri.EscapeDataString(pair.Item2))));
+        return Route(server, "rest/" + method, [("u", user), ("t", token), ("s", salt), ("v", "1.16.1"), ("c", "ClassNote"), ("f", "json"), .. query]);
     }
 
     async Task<JsonElement> CallAsync(string method, params (string, string)[] query)
@@ -59,13 +58,10 @@ public sealed class NavidromeService(Uri server, string user, string password) :
         response.EnsureSuccessStatusCode();
         using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         var body = document.RootElement.GetProperty("subsonic-response").Clone();
-        if (Field(body, "status") != "ok")
-            throw new InvalidOperationException(body.TryGetProperty("error", out var error) ? Field(error, "message") : "Subsonic request failed");
+        if (Text(body, "status") != "ok")
+            throw new InvalidOperationException(Value(body, "error") is { ValueKind: not JsonValueKind.Undefined } error ? Text(error, "message") : "Subsonic request failed");
         return body;
     }
-
-    static string Field(JsonElement item, string name) =>
-        item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var value) ? value.ValueKind == JsonValueKind.String ? value.GetString()! : value.ValueKind == JsonValueKind.Number ? value.GetRawText() : "" : "";
 }
 
 /// <summary>
@@ -81,8 +77,8 @@ public sealed class NeteaseService(Uri api) : IMusicService
     /// <summary>Gets a login key and its QR image; the image arrives as a data URL and is returned as PNG bytes.</summary>
     public async Task<(string Key, byte[] Image)> CreateCodeAsync()
     {
-        var key = Text(At(await CallAsync("login/qr/key"), "data", "unikey"));
-        var image = Text(At(await CallAsync("login/qr/create", ("key", key), ("qrimg", "true")), "data", "qrimg"));
+        var key = Text(Value(await CallAsync("login/qr/key"), "data"), "unikey");
+        var image = Text(Value(await CallAsync("login/qr/create", ("key", key), ("qrimg", "true")), "data"), "qrimg");
         return (key, Convert.FromBase64String(image[(image.IndexOf(',') + 1)..]));
     }
 
@@ -91,30 +87,28 @@ public sealed class NeteaseService(Uri api) : IMusicService
     {
         var answer = await CallAsync("login/qr/check", ("key", key));
         var code = answer.GetProperty("code").GetInt32();
-        if (code == 803) cookie = Text(At(answer, "cookie"));
+        if (code == 803) cookie = Text(answer, "cookie");
         return code;
     }
 
     public async Task<IReadOnlyList<NativeTrack>> SearchAsync(string query)
     {
-        var songs = At(await Checked("cloudsearch", ("keywords", query), ("type", "1"), ("limit", "30")), "result", "songs");
-        return songs.ValueKind != JsonValueKind.Array ? [] : songs.EnumerateArray().Select(song => new NativeTrack(Text(At(song, "name")),
-            string.Join(" / ", At(song, "ar") is { ValueKind: JsonValueKind.Array } artists ? artists.EnumerateArray().Select(artist => Text(At(artist, "name"))) : []), Name, Text(At(song, "id")))).ToList();
+        var songs = Items(Value(await Checked("cloudsearch", ("keywords", query), ("type", "1"), ("limit", "30")), "result"), "songs");
+        return songs.Select(song => new NativeTrack(Text(song, "name"), string.Join(" / ", Items(song, "ar").Select(artist => Text(artist, "name"))), Name, Text(song, "id"))).ToList();
     }
 
     public async Task<Uri> StreamAsync(string id)
     {
-        var entry = At(await Checked("song/url", ("id", id)), "data");
-        var url = entry.ValueKind == JsonValueKind.Array ? entry.EnumerateArray().Select(item => Text(At(item, "url"))).FirstOrDefault("") : "";
+        var url = Items(await Checked("song/url", ("id", id)), "data").Select(item => Text(item, "url")).FirstOrDefault("");
         return Uri.TryCreate(url, UriKind.Absolute, out var stream) ? stream : throw new InvalidOperationException("这首歌没有可播放的地址。");
     }
 
-    public async Task<string> LyricsAsync(NativeTrack track) => Text(At(await Checked("lyric", ("id", track.Id)), "lrc", "lyric"));
+    public async Task<string> LyricsAsync(NativeTrack track) => Text(Value(await Checked("lyric", ("id", track.Id)), "lrc"), "lyric");
 
     async Task<JsonElement> Checked(string route, params (string, string)[] query)
     {
         var answer = await CallAsync(route, query);
-        return Text(At(answer, "code")) == "200" ? answer : throw new InvalidOperationException(Text(At(answer, "msg")) is { Length: > 0 } message ? message : "网易云 API 请求失败");
+        return Text(answer, "code") == "200" ? answer : throw new InvalidOperationException(Text(answer, "msg") is { Length: > 0 } message ? message : "网易云 API 请求失败");
     }
 
     async Task<JsonElement> CallAsync(string route, params (string Name, string Value)[] query)
@@ -122,20 +116,10 @@ public sealed class NeteaseService(Uri api) : IMusicService
         // The timestamp keeps the API server from answering from its cache (the QR check needs a fresh answer).
         var all = query.Append(("timestamp", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture)));
         if (cookie.Length > 0) all = all.Append(("cookie", cookie));
-        var url = api.AbsoluteUri.TrimEnd('/') + "/" + route + "?" + string.Join("&", all.Select(pair => pair.Item1 + "=" + Uri.EscapeDataString(pair.Item2)));
-        using var response = await Http.GetAsync(url);
+        using var response = await Http.GetAsync(Route(api, route, [.. all]));
         using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         return document.RootElement.Clone();
     }
-
-    static JsonElement At(JsonElement item, params string[] names)
-    {
-        foreach (var name in names)
-            if (item.ValueKind != JsonValueKind.Object || !item.TryGetProperty(name, out item)) return default;
-        return item;
-    }
-
-    static string Text(JsonElement item) => item.ValueKind switch { JsonValueKind.String => item.GetString()!, JsonValueKind.Number => item.GetRawText(), _ => "" };
 }
 
 /// <summary>LRC lyrics as time-ordered (seconds, text) entries.</summary>

@@ -4,13 +4,13 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using static Store;
 
 static class CoreRoutes
 {
     const string Stale = "课表已在别处更新，请先同步后重试。";
     static int scheduleRevision, plannerRevision;
     static JsonObject schedule = [], planner = [];
-    static readonly HashSet<string> requests = [];
     static readonly Dictionary<string, JsonObject> tasks = [], notes = [];
 
     public static void MapCore(this WebApplication app)
@@ -24,9 +24,6 @@ static class CoreRoutes
         app.MapGet("/api/me/planner", (HttpContext context) => Guard(context, PlannerState));
         app.MapPost("/api/me/planner/actions", (HttpContext context, JsonObject body) => Guard(context, () =>
         {
-            // A request already applied is answered again without applying it twice.
-            var requestId = Str(body, "requestId");
-            if (requestId.Length > 0 && requests.Contains(requestId)) return PlannerState();
             if (Int(body, "expectedScheduleRevision") != scheduleRevision || Int(body, "expectedPlannerRevision") != plannerRevision) return Store.Error(409, Stale, "revision_conflict");
             if (Str(body, "type") == "settings-save")
             {
@@ -54,7 +51,6 @@ static class CoreRoutes
                 }
             }
             else return Store.Error(400, "不支持的课表操作。");
-            if (requestId.Length > 0) requests.Add(requestId);
             return PlannerState();
         }));
         app.MapPost("/api/me/planner/import-preview", (HttpContext context, JsonObject body) => Guard(context, () =>
@@ -135,12 +131,6 @@ static class CoreRoutes
                 : Store.Error(404, "文件不存在或已过期。")));
     }
 
-    static IResult Guard(HttpContext context, Func<IResult> action)
-    {
-        if (Store.Authorize(context) is null) return Store.Unauthorized;
-        lock (Store.Gate) return action();
-    }
-
     static JsonArray Entries => schedule["entries"]!.AsArray();
 
     static IResult PlannerState()
@@ -170,11 +160,6 @@ static class CoreRoutes
         return Results.Json(new { note = note.DeepClone() });
     }
 
-    static string Str(JsonObject? item, string name) => item?[name] is JsonValue value && value.GetValueKind() == JsonValueKind.String ? value.GetValue<string>() : "";
-
-    static long Int(JsonObject? item, string name) =>
-        item?[name] is JsonValue value && value.GetValueKind() == JsonValueKind.Number && long.TryParse(value.ToJsonString(), CultureInfo.InvariantCulture, out var number) ? number : 0;
-
     static void Seed()
     {
         // A term that began eight weeks before today, so the schedule shows courses whenever it runs.
@@ -202,7 +187,7 @@ static class CoreRoutes
         };
         planner = new JsonObject { ["settings"] = new JsonObject { ["holidays"] = new JsonArray() }, ["overrides"] = new JsonObject() };
         scheduleRevision = plannerRevision = 1;
-        requests.Clear(); tasks.Clear(); notes.Clear();
+        tasks.Clear(); notes.Clear();
         var now = Store.Now();
         string Day(int offset) => today.AddDays(offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         foreach (var (id, title, due, platform) in new[] { ("task-1", "完成数据结构实验二：链表", Day(2), "independent"), ("task-2", "高等数学第五章作业", Day(4), "chaoxing") })

@@ -1,6 +1,9 @@
 // Stand-in for the ClassNote server's accounts and shared state (see Program.cs): one user, tokens in memory.
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 public sealed record User(string Id, string Name);
 
@@ -45,4 +48,18 @@ public static class Store
     public static string NewId() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
 
     public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    /// <summary>401 when the request is not signed in, else the action's result, run under Gate.</summary>
+    public static IResult Guard(HttpContext context, Func<IResult> action)
+    {
+        if (Authorize(context) is null) return Unauthorized;
+        lock (Gate) return action();
+    }
+
+    /// <summary>The string at name in item, "" when it is missing or not a string.</summary>
+    public static string Str(JsonObject? item, string name) => item?[name] is JsonValue value && value.GetValueKind() == JsonValueKind.String ? value.GetValue<string>() : "";
+
+    /// <summary>The whole number at name in item, 0 when it is missing or not one.</summary>
+    public static long Int(JsonObject? item, string name) =>
+        item?[name] is JsonValue value && value.GetValueKind() == JsonValueKind.Number && long.TryParse(value.ToJsonString(), CultureInfo.InvariantCulture, out var number) ? number : 0;
 }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
+using static Store;
 
 static class StudyRoutes
 {
@@ -172,12 +173,6 @@ static class StudyRoutes
 
     static JsonArray Messages => chat["messages"]!.AsArray();
 
-    static IResult Guard(HttpContext context, Func<IResult> action)
-    {
-        if (Store.Authorize(context) is null) return Store.Unauthorized;
-        lock (Store.Gate) return action();
-    }
-
     static IResult Job(JsonObject job) => Results.Json(new JsonObject { ["job"] = job.DeepClone() });
 
     static IResult Cards(Func<JsonObject, bool> which) => Results.Json(new JsonObject { ["cards"] = new JsonArray(reviews.Values.Where(which).OrderBy(card => (long)card["due"]!).Select(card => card.DeepClone()).ToArray()) });
@@ -186,10 +181,6 @@ static class StudyRoutes
     {
         ["words"] = new JsonArray(list.Select(word => { var copy = word.DeepClone().AsObject(); copy["saved"] = book.Contains(Str(word, "id")); return (JsonNode)copy; }).ToArray())
     });
-
-    static string Str(JsonObject? item, string name) => item?[name] is JsonValue value && value.TryGetValue<string>(out var text) ? text : "";
-
-    static int Int(JsonObject? item, string name) => item?[name] is JsonValue value && value.TryGetValue<int>(out var number) ? number : 0;
 
     /// <summary>The stand-in's answer, made from the question.</summary>
     static string Reply(string question) =>
@@ -218,7 +209,7 @@ static class StudyRoutes
     }
 
     /// <summary>The text of an uploaded document: a DOCX's paragraphs, the strings a PDF's text operators show, else UTF-8.</summary>
-    static string DocumentText(StoredDocument document)
+    internal static string DocumentText(StoredDocument document)
     {
         if (document.Bytes.AsSpan().StartsWith("PK"u8))
         {
@@ -275,7 +266,7 @@ static class StudyRoutes
     }
 
     static JsonObject? Passage(string id, JsonObject body) =>
-        papers.TryGetValue(id, out var paper) && paper["script"]!.AsArray().ElementAtOrDefault(Int(body, "passageIndex")) is JsonObject passage ? passage : null;
+        papers.TryGetValue(id, out var paper) && paper["script"]!.AsArray().ElementAtOrDefault((int)Int(body, "passageIndex")) is JsonObject passage ? passage : null;
 
     static JsonObject AddReview(string front, string back, string source = "", string question = "")
     {
