@@ -9,6 +9,8 @@
 //   Store.Gate                     -> lock object; take it around any change of shared in-memory state.
 //   Store.Documents                -> uploads of /api/documents by token (FileName, Title, ContentType, Bytes, Sha256).
 //   Store.NewId(), Store.Now()     -> a 16-hex-character id; Unix time in milliseconds.
+//   Store.Guard(context, action)   -> 401 when not signed in, else the action's result under Gate; Store.Str / Store.Int read
+//                                   a JSON node's field as a string / number ("" / 0 when missing).
 //   Store.MusicFolder              -> the --music folder (null when not given).
 // Tests start it in-process with `await StubServer.StartShared()` (a free loopback port, demo / demo123, sets CLASSNOTE_SERVER).
 using System.Text.Encodings.Web;
