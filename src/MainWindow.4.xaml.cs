@@ -310,7 +310,7 @@ public sealed partial class MainWindow : Window
         }
         void Draw()
         {
-            plot.Children.Clear();
+            plot.Children.Clear(); plot.Clip = new RectangleGeometry { Rect = new WindowingRect(0, 0, plot.ActualWidth, plot.ActualHeight) };
             Converters(out var x, out var y);
             // There is one grid line per whole unit, with a thicker line at 0 for each axis.
             for (int value = (int)Math.Ceiling(left); value <= right; value++) AddLine(new(x(value), 0), new(x(value), plot.ActualHeight), value == 0 ? 2 : 1, value == 0 ? Paint(0x3D4F46B2) : Paint(0xFFD8D4EF));
@@ -345,8 +345,8 @@ public sealed partial class MainWindow : Window
         LearningControls.Children.Add(input); LearningControls.Children.Add(range);
         LearningControls.Children.Add(StudyActions([
             StudyButton("绘制", Plot),
-            StudyButton("放大", () => { double center = (left + right) / 2, radius = (right - left) * .65, mid = (low + high) / 2, vertical = (high - low) * .65; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); Draw2(); }),
-            StudyButton("缩小", () => { double center = (left + right) / 2, radius = (right - left) * 1.35, mid = (low + high) / 2, vertical = (high - low) * 1.35; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); Draw2(); }),
+            StudyButton("放大", () => { double center = (left + right) / 2, radius = (right - left) / 2 * .65, mid = (low + high) / 2, vertical = (high - low) / 2 * .65; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); Draw2(); }),
+            StudyButton("缩小", () => { double center = (left + right) / 2, radius = (right - left) / 2 * 1.35, mid = (low + high) / 2, vertical = (high - low) / 2 * 1.35; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); Draw2(); }),
             StudyButton("还原视图", () => { left = -6; right = 6; low = -6; high = 6; Plot(); })]));
         LearningRows.Children.Add(plot); LearningRows.Children.Add(readout); LearningRows.Children.Add(latex); LearningRows.Children.Add(mathMl);
         LearningRows.Children.Add(StudyActions([StudyButton("复制 LaTeX", () => Copy(latex.Text)), StudyButton("复制 MathML", () => Copy(mathMl.Text))]));

@@ -138,10 +138,10 @@ public sealed partial class MainWindow : Window {
                 else if (images.Length > 1) { var imageList = new ItemsControl { ItemsSource = images, ItemTemplate = StaticResource<DataTemplate>("ClassNoteStandardImageTemplate"), HorizontalAlignment = HorizontalAlignment.Center }; page.Children.Add(new Border { MaxHeight = 320, Child = new ScrollViewer { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollMode = ScrollMode.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Content = imageList } }); }
                 page.Children.Add(optionsPanel);
                 for (int i = 0; i < options.Length; i++) {
-                    // After submission, the stored choice takes the first tint and every other
-                    // option the second. "short" questions are the exception; their other options
-                    // stay transparent.
-                    bool correct = submitted && i == selected; bool wrong = submitted && i != selected && NativeServices.Text(question, "type") != "short";
+                    // After submission, an option is correct when its letter is among those before
+                    // the answer's first '.' ("AC." for multi-choice), and wrong when it is the
+                    // stored choice and not correct.
+                    bool correct = submitted && NativeServices.Text(question, "answer").Split('.')[0].ToUpperInvariant().Contains((char)('A' + i)); bool wrong = submitted && i == selected && !correct;
                     // Multi-choice options show their raw text. Others get a letter from the
                     // index: i = 2 gives "C.".
                     string label = NativeServices.Text(question, "type") == "mcq_multi" ? options[i].GetString() ?? $"选项 {i + 1}" : $"{(char)('A' + i)}.  {options[i].GetString()}";
@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window {
             // Reads matched[index] when Retry runs. The bank entry is replaced, matched by id,
             // only when answerStatus is "original" or "repaired". The whole bank is rewritten to
             // ExamPath either way, and any failure shows the locked message.
-            async void Retry() { try { var repair = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ServiceUri(SourcePreference.Server), $"/api/materials/exam/questions/{Uri.EscapeDataString(NativeServices.Text(matched[index], "id"))}/answers/retry"), null, HttpMethod.Post); var updated = repair.Clone(); if (NativeServices.Text(updated, "answerStatus") == "original" || NativeServices.Text(updated, "answerStatus") == "repaired") for (int i = 0; i < questions.Count(); i++) if (NativeServices.Text(questions.ElementAt(i), "id") == NativeServices.Text(updated, "id")) { questions = questions.Select((q, index) => index == i ? updated : q).ToArray(); break; } File.WriteAllText(NativeServices.ExamPath, JsonSerializer.Serialize(new { questions })); retrying = null; Render(); } catch { retrying = "当前题解已锁定，暂时无法重新生成。"; Render(); } }
+            async void Retry() { try { var repair = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ServiceUri(SourcePreference.Server), $"/api/materials/exam/questions/{Uri.EscapeDataString(NativeServices.Text(matched[index], "id"))}/answers/retry"), null, HttpMethod.Post); var updated = repair.Clone(); if (NativeServices.Text(updated, "answerStatus") == "original" || NativeServices.Text(updated, "answerStatus") == "repaired") for (int i = 0; i < questions.Count(); i++) if (NativeServices.Text(questions.ElementAt(i), "id") == NativeServices.Text(updated, "id")) { questions = questions.Select((q, index) => index == i ? updated : q).ToArray(); break; } File.WriteAllText(NativeServices.ExamPath, JsonSerializer.Serialize(new { questions })); retrying = null; Render(); } catch { retrying = null; Render(); LearningStatus.Text = "当前题解已锁定，暂时无法重新生成。"; } }
         } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { LearningStatus.Text = "无法加载本机题库或进度文件。"; }
     }
 
