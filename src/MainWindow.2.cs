@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window {
       var cloudRows=NativeServices.Items(await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ClassNote,"/api/me/website",("query",query)),classNoteToken),"courses");
       foreach(var item in cloudRows.Take(2))HomeSearchResults.Children.Add(Button("📖  "+NativeServices.Text(item,"title"),(_,_)=>NavigateTo("notes")));
       HomeSearchResults.Children.Add(new TextBlock{Text="笔记与资料",Foreground=Brush("SecondaryText"),FontSize=11});
-      foreach(var note in cloudRows.Where(row=>Hits(query,NativeServices.Text(row,"title"),NativeServices.Text(row,"excerpt"))).Take(4)){HomeSearchResults.Children.Add(Button((NativeServices.Text(note,"type")=="paper"?"📄  ":"✎  ")+NativeServices.Text(note,"title"),async(_,_)=>{NavigateTo("notes");await EditNoteAsync(NativeServices.Text(note,"id"));}));}
+      foreach(var note in notes.Where(row=>Hits(query,NativeServices.Text(row,"title"),NativeServices.Text(row,"excerpt"))).Take(4)){HomeSearchResults.Children.Add(Button((NativeServices.Text(note,"type")=="paper"?"📄  ":"✎  ")+NativeServices.Text(note,"title"),async(_,_)=>{NavigateTo("notes");await EditNoteAsync(NativeServices.Text(note,"id"));}));}
       HomeSearchStatus.Text="已读取云端数据库。";
     }catch(Exception ex){HomeSearchStatus.Text="暂时无法读取手机同步的数据。";HomeSearchResults.Children.Add(new TextBlock{Text=""+ex.Message,FontSize=11,TextWrapping=TextWrapping.Wrap,Foreground=Brush("SecondaryText")});}}
   /// <summary>

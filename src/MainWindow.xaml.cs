@@ -258,11 +258,11 @@ public sealed partial class MainWindow : Window
             }
         }
         // Reads state once a second while the reply is streaming or done is unfinished, awaiting
-        // done before each read. A failed read while streaming gets one immediate retry and the
-        // loop keeps going. A failure when not streaming ends polling.
-        async Task PollStudyChatAsync(bool active)
+        // done before each read, until stop is cancelled. A failed read while streaming gets one
+        // immediate retry and the loop keeps going. A failure when not streaming ends polling.
+        async Task PollStudyChatAsync(bool active, CancellationToken stop = default)
         {
-            while (active||done is not null && !done.IsCompleted)
+            while ((active||done is not null && !done.IsCompleted) && !stop.IsCancellationRequested)
             {
                 try
                 {
@@ -322,17 +322,18 @@ public sealed partial class MainWindow : Window
             // cancelled.
             if (studyChatPolling is null || studyChatPolling.IsCancellationRequested)
             {
-                studyChatPolling = new CancellationTokenSource();
+                studyChatPolling = lifetime = new CancellationTokenSource();
                 _ = PollStudyChatAsync(active: false);
             }
             Task<JsonElement>? task = null;
             try
             {
                 // The request starts before the two rows below are added. Those rows are
-                // placeholders until MessageState redraws from server state.
+                // placeholders until MessageState redraws from server state. The stream request
+                // alone is limited to 120 seconds; the page's own token stays usable.
                 task=done= NativeServices.JsonAsync(
                     NativeServices.Route(NativeServices.ClassNote,"/api/me/ai/chat/stream",System.Array.Empty<(string,string)>()),
-                    classNoteToken,new {content=question,sessionId=studyChatSessionId},cancellationToken:lifetime.Token,nonInteractiveAi:false);
+                    classNoteToken,new {content=question,sessionId=studyChatSessionId},timeout:TimeSpan.FromSeconds(120),cancellationToken:lifetime.Token,nonInteractiveAi:false);
                 LearningRows.Children.Add(new StackPanel
                 {
                     Spacing = 6,
@@ -352,16 +353,12 @@ public sealed partial class MainWindow : Window
                         StudyLabel("正在回复…", 12)
                     }
                 });
-                // The stream request is limited to 120 seconds. CancelAfter(-1) then disarms that
-                // timer, since -1 means an infinite delay.
-                lifetime.CancelAfter(TimeSpan.FromSeconds(120));
                 await task;
-                lifetime.CancelAfter(-1);
                 // The question is cleared only after the stream request finishes. On failure it
                 // stays in the box unless the server reports completed.
                 input.Text="";
                 using var poll = new CancellationTokenSource();
-                var pollTask = PollStudyChatAsync(true);
+                var pollTask = PollStudyChatAsync(true, poll.Token);
                 await task;
                 poll.Cancel();
                 try
@@ -394,7 +391,7 @@ public sealed partial class MainWindow : Window
                         case "streaming":
                             using (var poll = new CancellationTokenSource())
                             {
-                                var pollTask = PollStudyChatAsync(true);
+                                var pollTask = PollStudyChatAsync(true, poll.Token);
                                 try
                                 {
                                     if (task is not null) await task;
@@ -455,7 +452,7 @@ public sealed partial class MainWindow : Window
         {
             await SubmitAsync();
         };
-        reload.Click+= async(_,_)=>{await RestoreStudyChatAsync();StudyChatStateText.Text="学习页仍会保留刷新前的内容。";};
+        reload.Click+= async(_,_)=>{StudyChatStateText.Text="学习页仍会保留刷新前的内容。";await RestoreStudyChatAsync();};
         try
         {
             await RestoreStudyChatAsync();
