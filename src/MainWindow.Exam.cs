@@ -11,9 +11,6 @@ public sealed partial class MainWindow
 {
     bool explanationRevealed;
 
-    /// <summary>The exam bank's "加入主动回忆" callback.</summary>
-    Action<JsonElement> it => OnRecallAdded;
-
     /// <summary>A data file shipped in study/ next to the exe; the element outlives its document.</summary>
     static JsonElement ReadStudyFile(string name)
     {
@@ -31,14 +28,8 @@ public sealed partial class MainWindow
     static bool ExamSearchMatches(JsonElement q, string text) =>
         Hits(text.Trim(), Text(q, "stem"), Text(q, "category"), Text(q, "source"), Text(q, "book"));
 
-    /// <summary>The answer retry goes to the program's own ClassNote server.</summary>
-    static class SourcePreference
-    {
-        internal static string Server => NativeServices.ClassNote.AbsoluteUri;
-    }
-
     /// <summary>The math lab's copy buttons: the plotter's copy, which reports in the learning status.</summary>
-    void Copy(string text) => new FunctionPlotter { tx = this }.Copy(text);
+    void Copy(string text) => new FunctionPlotter { owner = this }.Copy(text);
 
     /// <summary>"#RRGGBB", fully opaque.</summary>
     static SolidColorBrush Paint(string rgb) => Paint(0xFF000000 | uint.Parse(rgb[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture));
@@ -72,7 +63,7 @@ public sealed partial class MainWindow
 
     private sealed partial class FunctionPlotter
     {
-        public MainWindow tx = null!;
+        public MainWindow owner = null!;
         public Canvas plot = null!;
         public TextBox input = null!, minimum = null!, maximum = null!, latex = null!, mathMl = null!;
         public MathExpression[]? expressions;

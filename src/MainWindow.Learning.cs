@@ -7,7 +7,7 @@ namespace ClassNote.Desktop;
 public sealed partial class MainWindow
 {
     // The chat's request of SubmitAsync while it runs; the pollers wait for it.
-    Task<JsonElement>? done;
+    Task<JsonElement>? studyChatRequest;
     string studyChatSessionId = "";
     string studyChatLatestMessageId = "";
     bool studyChatRetryAvailable;
@@ -158,16 +158,5 @@ public sealed partial class MainWindow
             studySpeech.Play();
         }
         catch (Exception) { if (stamp == studyEpoch) LearningStatus.Text = "这台电脑暂时无法发音，请检查系统语音。"; }
-    }
-
-    // StudyChatSession (MainWindow.7.xaml.cs) is the other half of StudyChat: its members under the names StudyChat reads.
-    sealed partial class StudyChat
-    {
-        MainWindow ws => owner!;
-        bool Current() => IsCurrent();
-        void Busy(bool value) => SetRunning(value);
-        void Applied() => ShowMessages();
-        void xc() => _ = AskAsync();
-        void xa() => Cancel(this, new RoutedEventArgs());
     }
 }

@@ -32,27 +32,27 @@ public sealed partial class MainWindow
     {
         try
         {
-            FileOpenPicker p=new();
+            FileOpenPicker picker=new();
             // Desktop WinUI pickers need an owner window handle, so the picker is initialized with
             // this window's handle before it is shown.
-            WinRT.Interop.InitializeWithWindow.Initialize(p,WinRT.Interop.WindowNative.GetWindowHandle(this));
-            foreach(string e in new[]{".mp3",".m4a",".aac",".wav",".flac",".ogg",".opus",".wma",".aiff"}) p.FileTypeFilter.Add(e);
-            var files=await p.PickMultipleFilesAsync();
-            foreach(StorageFile f in files)
+            WinRT.Interop.InitializeWithWindow.Initialize(picker,WinRT.Interop.WindowNative.GetWindowHandle(this));
+            foreach(string extension in new[]{".mp3",".m4a",".aac",".wav",".flac",".ogg",".opus",".wma",".aiff"}) picker.FileTypeFilter.Add(extension);
+            var files=await picker.PickMultipleFilesAsync();
+            foreach(StorageFile file in files)
             {
                 // Paths are compared ignoring case, so picking the same file again, even with
                 // different letter case, adds it only once.
-                if(songs.Any(x=>string.Equals(x.Track.Id,f.Path,StringComparison.OrdinalIgnoreCase)))continue;
+                if(songs.Any(x=>string.Equals(x.Track.Id,file.Path,StringComparison.OrdinalIgnoreCase)))continue;
                 // The title falls back to the file's display name, and the artist stays empty when
                 // the tags can't be read.
-                string title=f.DisplayName,artist="";
+                string title=file.DisplayName,artist="";
                 try
                 {
-                    var props=await f.Properties.GetMusicPropertiesAsync();
+                    var props=await file.Properties.GetMusicPropertiesAsync();
                     if(!string.IsNullOrWhiteSpace(props.Title))title=props.Title;
                     artist=props.Artist;
                 }catch(COMException){}
-                songs.Add(new SongRow(new NativeTrack(title,artist,"本地",f.Path)));
+                songs.Add(new SongRow(new NativeTrack(title,artist,"本地",file.Path)));
             }
             // Runs whenever anything was picked, even if every file was a duplicate, and shows the
             // total count rather than the number added.
@@ -64,9 +64,9 @@ public sealed partial class MainWindow
     async Task<bool> ConfirmFieldsAsync(string title,string action,params UIElement[] fields)
     {
         var panel=new StackPanel{Spacing=12,MinWidth=285};
-        foreach(UIElement f in fields)panel.Children.Add(f);
-        var d=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=panel,PrimaryButtonText=action,CloseButtonText="取消",DefaultButton=ContentDialogButton.Primary};
+        foreach(UIElement field in fields)panel.Children.Add(field);
+        var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=title,Content=panel,PrimaryButtonText=action,CloseButtonText="取消",DefaultButton=ContentDialogButton.Primary};
         // Returns false for the close button and for any other dismissal.
-        return await d.ShowAsync()==ContentDialogResult.Primary;
+        return await dialog.ShowAsync()==ContentDialogResult.Primary;
     }
 }

@@ -40,10 +40,10 @@ public sealed partial class MainWindow : Window
                 expressions = parsed.ToArray(); left = start; right = end; low = -(end - start) / 2; high = -low;
                 latex.Text = string.Join("\r", expressions.Select(x => "y=" + x.Latex));
                 mathMl.Text = "<math xmlns=\"http://www.w3.org/1998/Math/MathML\"><mtable>" + string.Concat(expressions.Select(x => "<mtr><mtd><mi>y</mi><mo>=</mo>" + x.MathMl + "</mtd></mtr>")) + "</mtable></math>";
-                tx.LearningStatus.Text = "";
+                owner.LearningStatus.Text = "";
                 Render();
             }
-            catch (FormatException e) { tx.LearningStatus.Text = e.Message; }
+            catch (FormatException e) { owner.LearningStatus.Text = e.Message; }
         }
         internal void Zoom(double factor)
         {
@@ -93,7 +93,7 @@ public sealed partial class MainWindow : Window
             var package = new Windows.ApplicationModel.DataTransfer.DataPackage();
             package.SetText(text);
             Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-            tx.LearningStatus.Text = "已复制公式。";
+            owner.LearningStatus.Text = "已复制公式。";
         }
     }
 
@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
         public string? retrying;
         public JsonElement[]? matched;
         public string? scope;
-        public string? @file;
+        public string? file;
         public LocalExamProgress? progress;
         public TextBox? search;
         public JsonElement[]? questions;
@@ -136,9 +136,9 @@ public sealed partial class MainWindow : Window
             {
                 // Writes to a ".part" file and then moves it over the real file. An interrupted
                 // write leaves the previous progress file untouched.
-                Directory.CreateDirectory(IoPath.GetDirectoryName(@file!)!);
-                File.WriteAllText(@file + ".part", JsonSerializer.Serialize(progress));
-                File.Move(@file + ".part", @file, true);
+                Directory.CreateDirectory(IoPath.GetDirectoryName(file!)!);
+                File.WriteAllText(file + ".part", JsonSerializer.Serialize(progress));
+                File.Move(file + ".part", file, true);
                 return true;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { owner!.LearningStatus.Text = "无法保存本机进度，请检查磁盘后重试。"; return false; }
@@ -259,7 +259,7 @@ public sealed partial class MainWindow : Window
             if (session.SaveProgress()) { session.retrying = null; session.ShowQuestion(); } else if (previous is null) session.progress.Answers.Remove(id!); else session.progress.Answers[id!] = previous;
         }
         internal void AskAi() => session!.owner!.OpenStudyChatAsync($"请讲解这道 408 题，说明正确选项及易错点。\n{NativeServices.Text(q, "question")}\n{string.Join('\n', NativeServices.Value(q, "options").EnumerateObject().Select(option => $"{option.Name}. {option.Value.GetString()}"))}");
-        internal void AddToReview() => session!.owner!.StudyRequestAsync(reviewRequest ??= PostReviewCard, session.owner.it);
+        internal void AddToReview() => session!.owner!.StudyRequestAsync(reviewRequest ??= PostReviewCard, session.owner.OnRecallAdded);
         /// <summary>
         /// Each call generates a new requestId.
         /// </summary>
@@ -375,8 +375,8 @@ public sealed partial class MainWindow : Window
         /// still matches.
         /// </summary>
         internal bool IsCurrent() => stamp == owner!.studyEpoch && !owner.closed && token == owner.classNoteToken;
-        internal void OnSend(object sender, RoutedEventArgs e) => xc();
-        internal void OnStop(object sender, RoutedEventArgs e) => xa();
+        internal void OnSend(object sender, RoutedEventArgs e) => _ = AskAsync();
+        internal void OnStop(object sender, RoutedEventArgs e) => Cancel(sender, e);
         internal void ShowMessages()
         {
             owner!.LearningRows.Children.Clear();

@@ -39,11 +39,11 @@ public sealed partial class MainWindow
             var status=new TextBlock{TextWrapping=TextWrapping.Wrap};
             var panel=new StackPanel{Spacing=8,MinWidth=330};
             panel.Children.Add(title);panel.Children.Add(body);panel.Children.Add(status);
-            var d=new ContentDialog{XamlRoot=Root.XamlRoot,Title=existing==null?"新建笔记":"编辑笔记",Content=panel,PrimaryButtonText="保存",CloseButtonText="取消"};
-            d.PrimaryButtonClick+=async(_,da)=>{ if(token!=classNoteToken)return;
+            var dialog=new ContentDialog{XamlRoot=Root.XamlRoot,Title=existing==null?"新建笔记":"编辑笔记",Content=panel,PrimaryButtonText="保存",CloseButtonText="取消"};
+            dialog.PrimaryButtonClick+=async(_,args)=>{ if(token!=classNoteToken)return;
                 // Cancel is set before the await so that a failed save leaves the dialog open with
                 // its error in the status line, and only a successful save clears it.
-                da.Cancel=true;var deferral=da.GetDeferral();
+                args.Cancel=true;var deferral=args.GetDeferral();
                 try{
                     // For a new note this sends base_revision 0 with recommended, is_public,
                     // topics and shares as null. For an edit, all of these are copied from the
@@ -54,11 +54,11 @@ public sealed partial class MainWindow
                         ,is_public=old.ValueKind==JsonValueKind.Object?(bool?)old.GetProperty("is_public").GetBoolean():null
                         ,topics=old.ValueKind==JsonValueKind.Object?JsonFingerprint.Strings(NativeServices.Value(old,"topics")):null
                         ,shares=old.ValueKind==JsonValueKind.Object?JsonFingerprint.Strings(NativeServices.Value(old,"shares")):null});
-                    saved=true;da.Cancel=false;
+                    saved=true;args.Cancel=false;
                 }catch(Exception ex) when(!closed){status.Text=ex is InvalidOperationException?ex.Message:"未能保存笔记，请重试。";}
                 finally{deferral.Complete();}
             };
-            await d.ShowAsync();
+            await dialog.ShowAsync();
         }
         catch(Exception ex) when(!closed){NotesStatus.Text=ex is InvalidOperationException?ex.Message:"未能保存笔记，请重试。";return;}
         finally{notesBusy=false;}

@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
                 plot.Children.Add(path);
             }
         }
-        void Draw2()
+        void UpdateReadouts()
         {
             readout.Text = $"x ∈ [{left:0.###}, {right:0.###}] · y ∈ [{low:0.###}, {high:0.###}]";
             latex.Text = string.Join("; ", expressions.Select(item => item.Latex).Where(value => value.Length != 0));
@@ -339,18 +339,18 @@ public sealed partial class MainWindow : Window
             var terms = input.Text.Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
             try { expressions = terms.Take(6).Select(MathExpression.Parse).ToArray(); } catch (FormatException error) { LearningStatus.Text = error.Message; return; }
             LearningStatus.Text = "";
-            // Draw2 runs after Draw and replaces any pointer readout with the current range.
-            Draw(); Draw2();
+            // UpdateReadouts runs after Draw and replaces any pointer readout with the current range.
+            Draw(); UpdateReadouts();
         }
         LearningControls.Children.Add(input); LearningControls.Children.Add(range);
         LearningControls.Children.Add(StudyActions([
             StudyButton("绘制", Plot),
-            StudyButton("放大", () => { double center = (left + right) / 2, radius = (right - left) / 2 * .65, mid = (low + high) / 2, vertical = (high - low) / 2 * .65; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); Draw2(); }),
-            StudyButton("缩小", () => { double center = (left + right) / 2, radius = (right - left) / 2 * 1.35, mid = (low + high) / 2, vertical = (high - low) / 2 * 1.35; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); Draw2(); }),
+            StudyButton("放大", () => { double center = (left + right) / 2, radius = (right - left) / 2 * .65, mid = (low + high) / 2, vertical = (high - low) / 2 * .65; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); UpdateReadouts(); }),
+            StudyButton("缩小", () => { double center = (left + right) / 2, radius = (right - left) / 2 * 1.35, mid = (low + high) / 2, vertical = (high - low) / 2 * 1.35; left = center - radius; right = center + radius; low = mid - vertical; high = mid + vertical; Draw(); UpdateReadouts(); }),
             StudyButton("还原视图", () => { left = -6; right = 6; low = -6; high = 6; Plot(); })]));
         LearningRows.Children.Add(plot); LearningRows.Children.Add(readout); LearningRows.Children.Add(latex); LearningRows.Children.Add(mathMl);
         LearningRows.Children.Add(StudyActions([StudyButton("复制 LaTeX", () => Copy(latex.Text)), StudyButton("复制 MathML", () => Copy(mathMl.Text))]));
-        plot.SizeChanged += (_, _) => { Draw(); Draw2(); };
+        plot.SizeChanged += (_, _) => { Draw(); UpdateReadouts(); };
         // The pointer is captured so dragging keeps panning when it leaves the canvas.
         plot.PointerPressed += (_, args) => { drag = args.GetCurrentPoint(plot).Position; plot.CapturePointer(args.Pointer); };
         plot.PointerReleased += (_, _) => { drag = null; plot.ReleasePointerCaptures(); };
@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
                 // each move apply only the step since the last event.
                 double scale = Math.Max(1, plot.ActualWidth) / (right - left); left -= (point.X - start.X) / scale; right -= (point.X - start.X) / scale;
                 // The y bounds move the opposite way because screen y points down.
-                scale = Math.Max(1, plot.ActualHeight) / (high - low); low += (point.Y - start.Y) / scale; high += (point.Y - start.Y) / scale; drag = point; Draw(); Draw2();
+                scale = Math.Max(1, plot.ActualHeight) / (high - low); low += (point.Y - start.Y) / scale; high += (point.Y - start.Y) / scale; drag = point; Draw(); UpdateReadouts();
             }
             readout.Text = $"x ≈ {left + point.X / plot.ActualWidth * (right - left):0.###}, y ≈ {high - point.Y / plot.ActualHeight * (high - low):0.###}";
         };

@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window {
             // Reads matched[index] when Retry runs. The bank entry is replaced, matched by id,
             // only when answerStatus is "original" or "repaired". The whole bank is rewritten to
             // ExamPath either way, and any failure shows the locked message.
-            async void Retry() { try { var repair = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ServiceUri(SourcePreference.Server), $"/api/materials/exam/questions/{Uri.EscapeDataString(NativeServices.Text(matched[index], "id"))}/answers/retry"), null, HttpMethod.Post); var updated = repair.Clone(); if (NativeServices.Text(updated, "answerStatus") == "original" || NativeServices.Text(updated, "answerStatus") == "repaired") for (int i = 0; i < questions.Count(); i++) if (NativeServices.Text(questions.ElementAt(i), "id") == NativeServices.Text(updated, "id")) { questions = questions.Select((q, index) => index == i ? updated : q).ToArray(); break; } File.WriteAllText(NativeServices.ExamPath, JsonSerializer.Serialize(new { questions })); retrying = null; Render(); } catch { retrying = null; Render(); LearningStatus.Text = "当前题解已锁定，暂时无法重新生成。"; } }
+            async void Retry() { try { var repair = await NativeServices.JsonAsync(NativeServices.Route(NativeServices.ClassNote, $"/api/materials/exam/questions/{Uri.EscapeDataString(NativeServices.Text(matched[index], "id"))}/answers/retry"), null, HttpMethod.Post); var updated = repair.Clone(); if (NativeServices.Text(updated, "answerStatus") == "original" || NativeServices.Text(updated, "answerStatus") == "repaired") for (int i = 0; i < questions.Count(); i++) if (NativeServices.Text(questions.ElementAt(i), "id") == NativeServices.Text(updated, "id")) { questions = questions.Select((q, index) => index == i ? updated : q).ToArray(); break; } File.WriteAllText(NativeServices.ExamPath, JsonSerializer.Serialize(new { questions })); retrying = null; Render(); } catch { retrying = null; Render(); LearningStatus.Text = "当前题解已锁定，暂时无法重新生成。"; } }
         } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { LearningStatus.Text = "无法加载本机题库或进度文件。"; }
     }
 
@@ -227,9 +227,9 @@ public sealed partial class MainWindow : Window {
         var today = TodayInChina();
         // The greeting and "now" follow China Standard Time whatever the machine's zone is.
         // FindSystemTimeZoneById throws if that Windows zone id is absent.
-        var bejing = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("China Standard Time"));
+        var beijing = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("China Standard Time"));
         HomeDate.Text = today.ToString("M 月 d 日 · dddd", Chinese);
-        HomeGreeting.Text = bejing.Hour < 11 ? "早上好" : bejing.Hour < 14 ? "中午好" : bejing.Hour < 18 ? "下午好" : "晚上好";
+        HomeGreeting.Text = beijing.Hour < 11 ? "早上好" : beijing.Hour < 14 ? "中午好" : beijing.Hour < 18 ? "下午好" : "晚上好";
         var todayCourses = ScheduleForDay(today).Courses;
         HomeGreetingDetail.Text = todayCourses.Count > 0 ? $"今天有 {todayCourses.Count} 门课" : "今天的安排";
         HomeStatus.Text = classNoteToken != null ? "已登录" : cachedOwner == null ? "未登录" : "本机课表";
@@ -238,7 +238,7 @@ public sealed partial class MainWindow : Window {
         BoardFocusCount.Text = focusHistory.Where(x => x.Day == today).Sum(x => x.Minutes).ToString(CultureInfo.InvariantCulture);
         // Seconds are dropped, and a course ending exactly at this minute is no longer counted as
         // next.
-        var now = new TimeOnly(bejing.Hour, bejing.Minute);
+        var now = new TimeOnly(beijing.Hour, beijing.Minute);
         var next = todayCourses.Where(course => course.Clock.End > now).OrderBy(course => course.Clock.Start as TimeOnly?).FirstOrDefault();
         // An Undefined snapshot means no timetable has been loaded, as opposed to an empty day.
         NextCourseName.Text = next?.Title ?? (snapshot.ValueKind == JsonValueKind.Undefined ? "同步你的课表" : "今天暂无后续课程");

@@ -190,16 +190,16 @@ public sealed partial class MainWindow : Window
                 _ => ""
             };
             var active = NativeServices.Text(state, "status") == "streaming";
-            // Polling starts only when the server reports streaming, no unfinished done task is
+            // Polling starts only when the server reports streaming, no studyChatRequest is
             // pending and no poll started here still runs, so two loops don't overlap.
-            if (active && !(done is not null && !done.IsCompleted) && !polling)
+            if (active && !(studyChatRequest is not null && !studyChatRequest.IsCompleted) && !polling)
             {
                 StudyTurn(true);
                 polling = true;
                 _ = PollStudyChatAsync(active: true).ContinueWith(_ => polling = false, TaskScheduler.FromCurrentSynchronizationContext());
             }
             // A reply that ended while no request of this page was pending gives the turn back.
-            else if (!active && done is not { IsCompleted: false })
+            else if (!active && studyChatRequest is not { IsCompleted: false })
                 StudyTurn(false);
             LearningRows.Children.Add(new StackPanel
             {
@@ -257,18 +257,19 @@ public sealed partial class MainWindow : Window
                     : StudyFailureText(error);
             }
         }
-        // Reads state once a second while the reply is streaming or done is unfinished, awaiting
-        // done before each read, until stop is cancelled. A failed read while streaming gets one
-        // immediate retry and the loop keeps going. A failure when not streaming ends polling.
+        // Reads state once a second while the reply is streaming or studyChatRequest is
+        // unfinished, awaiting studyChatRequest before each read, until stop is cancelled. A failed
+        // read while streaming gets one immediate retry and the loop keeps going. A failure when
+        // not streaming ends polling.
         async Task PollStudyChatAsync(bool active, CancellationToken stop = default)
         {
-            while ((active||done is not null && !done.IsCompleted) && !stop.IsCancellationRequested)
+            while ((active||studyChatRequest is not null && !studyChatRequest.IsCompleted) && !stop.IsCancellationRequested)
             {
                 try
                 {
                     await Task.Delay(1000, lifetime.Token);
-                    if (done is not null)
-                        await done;
+                    if (studyChatRequest is not null)
+                        await studyChatRequest;
                     var state = await NativeServices.JsonAsync(
                         NativeServices.Route(NativeServices.ClassNote, "/api/me/ai/events", System.Array.Empty<(string,string)>()),
                         classNoteToken,
@@ -278,8 +279,8 @@ public sealed partial class MainWindow : Window
                 }
                 catch (Exception error)
                 {
-                    // After cancellation, active is cleared, so the loop continues only while done
-                    // is still pending.
+                    // After cancellation, active is cleared, so the loop continues only while
+                    // studyChatRequest is still pending.
                     if (lifetime.IsCancellationRequested)
                     {
                         active = false;
@@ -331,7 +332,7 @@ public sealed partial class MainWindow : Window
                 // The request starts before the two rows below are added. Those rows are
                 // placeholders until MessageState redraws from server state. The stream request
                 // alone is limited to 120 seconds; the page's own token stays usable.
-                task=done= NativeServices.JsonAsync(
+                task=studyChatRequest= NativeServices.JsonAsync(
                     NativeServices.Route(NativeServices.ClassNote,"/api/me/ai/chat/stream",System.Array.Empty<(string,string)>()),
                     classNoteToken,new {content=question,sessionId=studyChatSessionId},timeout:TimeSpan.FromSeconds(120),cancellationToken:lifetime.Token,nonInteractiveAi:false);
                 LearningRows.Children.Add(new StackPanel

@@ -22,7 +22,7 @@ public class LearningTests
         Assert.Equal("streaming", Text(await JsonAsync(Api("me/ai/events"), token), "status"));
     }
 
-    // J27: UploadPaperAsync's steps (upload through PostDocumentAsync, state, analyze), then the shelf, judge and advance.
+    // UploadPaperAsync's steps (upload through PostDocumentAsync, state, analyze), then the shelf, judge and advance.
     [Fact]
     public async Task UploadedDocumentBecomesAPaperThatIsJudgedAndAdvanced()
     {
@@ -45,7 +45,7 @@ public class LearningTests
         Assert.Equal(1, Number(await JsonAsync(Api($"me/papers/{id}/advance"), token, new { passageIndex = 0 }), "currentIndex"));
     }
 
-    // J26: SubmitAsync's stream request runs while the events show it streaming and ends completed; a stop ends it with
+    // SubmitAsync's stream request runs while the events show it streaming and ends completed; a stop ends it with
     // the server's message and leaves the state interrupted, as MessageState reads it.
     [Fact]
     public async Task ChatStreamsToCompletedAndStopInterrupts()

@@ -8,7 +8,7 @@ namespace ClassNote.Tests;
 
 public class NativeServicesTests
 {
-    // J2: Account_Click's requests, in its order, against the stand-in.
+    // Account_Click's requests, in its order, against the stand-in.
     [Fact]
     public async Task SignInSyncsThenSignOutRevokesTheToken()
     {
