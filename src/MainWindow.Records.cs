@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         FoliaLaunchStatus.Text = ok ? "Folia" : "Folia 页面加载失败。";
         FoliaRetry.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
     }
-    sealed record StudyMessage(string role, string content) { [System.Text.Json.Serialization.JsonIgnore] public string Content => content; }
+    sealed record StudyMessage(string role, string content);
     sealed record ExamAnswer(string[] selected, bool correct);
     sealed class LocalExamProgress
     {

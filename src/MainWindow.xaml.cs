@@ -228,12 +228,12 @@ public sealed partial class MainWindow : Window
             // messages totalling 15,000 with a first of 4,000 drop to 11,000 and stop.
             while (messages.Count > 5)
                 messages.RemoveAt(0);
-            double characters = messages.Sum(item => item.Content.Length);
+            double characters = messages.Sum(item => item.content.Length);
             // At least two messages are always kept, even when they alone exceed the character
             // budget.
             while (characters > 12_000 && messages.Count > 2)
             {
-                characters -= messages[0].Content.Length;
+                characters -= messages[0].content.Length;
                 messages.RemoveAt(0);
             }
         }
