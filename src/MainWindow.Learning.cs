@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 
 namespace ClassNote.Desktop;
